@@ -1,0 +1,16 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+
+namespace BroadcastClient.Services
+{
+    /// <summary>
+    /// Declared in rising severity, Debug 0 to Error 3; reordering changes comparisons.
+    /// </summary>
+    public enum LogLevel
+    {
+        Debug,
+        Info,
+        Warning,
+        Error
+    }
+}
