@@ -7,6 +7,7 @@ using Avalonia.Platform;
 using BroadcastClient.Models;
 using BroadcastClient.Services;
 using LibVLCSharp.Shared;
+using LogLevel = LibVLCSharp.Shared.LogLevel;
 
 namespace BroadcastClient.Playback;
 
@@ -154,10 +155,15 @@ public sealed class VideoManager : IDisposable
         {
             EnsureGuiWindows();
         }
-        // Turning video back on restarts the stored playlist from item 0 on each monitor.
+        // Turning video back on restarts the stored playlist from item 0 on each monitor, or,
+        // when no playlist is stored, replays the stored stream.
         if (_videoEnabled && _lastPlaylist.Count > 0)
         {
             ApplyPlaylist(_lastPlaylist, _playlistRepeat);
+        }
+        else if (_videoEnabled && !string.IsNullOrWhiteSpace(_streamUrl))
+        {
+            PlayStream(_streamUrl);
         }
     }
 
@@ -286,7 +292,8 @@ public sealed class VideoManager : IDisposable
 
     public void PlayStream(string url)
     {
-        // The URL is stored before the checks, even when video is off or the URL is blank.
+        // The URL is stored before the checks, even when video is off or the URL is blank, so
+        // SetDisplayMode can replay it when video comes back on.
         _streamUrl = url;
         if (!_videoEnabled)
         {
