@@ -69,7 +69,7 @@ internal static class JsonHelper
                 {
                     try
                     {
-                        return (int)Math.Round(doubleValue, MidpointRounding.AwayFromZero);
+                        return checked((int)Math.Round(doubleValue, MidpointRounding.AwayFromZero));
                     }
                     catch
                     {
