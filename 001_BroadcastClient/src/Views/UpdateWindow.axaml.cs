@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace BroadcastClient.Views;
+
+public partial class UpdateWindow : Window
+{
+    public UpdateWindow()
+    {
+        InitializeComponent();
+    }
+}
