@@ -2,9 +2,11 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using Avalonia.Headless.XUnit;
 using Avalonia.Platform;
+using Avalonia.Threading;
 using BroadcastClient.Models;
 using BroadcastClient.Playback;
 using BroadcastClient.Services;
+using BroadcastClient.ViewModels;
 using Microsoft.AspNetCore.Builder;
 
 namespace BroadcastClient.Tests;
@@ -61,6 +63,9 @@ public sealed class ServiceTests : IAsyncDisposable
         return _service;
     }
 
+    private MainWindowViewModel ViewModel(BroadcastClientService service) =>
+        new(service, _log, new AutoUpdateService(_log, new VideoManager(() => Array.Empty<Screen>(), _log)));
+
     private int Count(string text) => _logs.Count(line => line.Contains(text));
 
     private static async Task Until(Func<bool> condition, string what, int seconds = 10)
@@ -85,32 +90,34 @@ public sealed class ServiceTests : IAsyncDisposable
     }
 
     [AvaloniaFact]
-    public async Task SignIn_RefusesWrongPassword_ListsStores_AndTheAppliedKeyIsSavedAndConnects()
+    public async Task SignIn_PromptsForEmptyFields_ShowsTheRefusal_ListsStores_AndTheAppliedKeyIsSavedAndConnects()
     {
         await StartServerAsync();
         var service = StartService(apiKey: string.Empty);
-        var credentials = new List<bool>();
-        service.CredentialsChanged += credentials.Add;
-        var api = new ProvisioningApi(() => service.CurrentConfig, _log);
+        var vm = ViewModel(service);
+        Assert.True(vm.IsProvisioningVisible);
 
-        var refused = await api.FetchStoresAsync("a", "wrong", CancellationToken.None);
-        Assert.Empty(refused.Stores);
-        Assert.Equal("아이디 또는 비밀번호가 올바르지 않습니다.", refused.ErrorMessage);
+        await vm.FetchStoresCommand.ExecuteAsync(null);
+        Assert.Equal("아이디와 비밀번호를 입력해 주세요.", vm.LoginStatus);
+        (vm.LoginId, vm.Password) = ("a", "wrong");
+        await vm.FetchStoresCommand.ExecuteAsync(null);
+        Assert.Equal("아이디 또는 비밀번호가 올바르지 않습니다.", vm.LoginStatus);
+        vm.Password = "pw";
+        await vm.FetchStoresCommand.ExecuteAsync(null);
+        Assert.Equal(new[] { "One/k1", "Two/k2" }, vm.Stores.Select(s => $"{s.Name}/{s.ApiKey}"));
 
-        var result = await api.FetchStoresAsync("a", "pw", CancellationToken.None);
-        Assert.Null(result.ErrorMessage);
-        Assert.Equal(new[] { "One/k1", "Two/k2" }, result.Stores.Select(s => $"{s.Name}/{s.ApiKey}"));
-
-        service.UpdateApiKey(result.Stores[1].ApiKey);
+        vm.SelectedStore = vm.Stores[1];
+        vm.ApplyStoreCommand.Execute(null);
+        Assert.False(vm.IsProvisioningVisible);
         Assert.Equal("k2", JsonDocument.Parse(File.ReadAllText(ConfigFile)).RootElement.GetProperty("ApiKey").GetString());
-        Assert.Equal(new[] { true }, credentials);
         await Until(() => _statuses.Contains("서버 연결됨"), "connected with the new key");
 
         // With the server gone the panel still gets a message, not an exception.
         await StopServerAsync();
-        var offline = await api.FetchStoresAsync("a", "pw", CancellationToken.None);
-        Assert.Empty(offline.Stores);
-        Assert.False(string.IsNullOrWhiteSpace(offline.ErrorMessage));
+        vm.Password = "pw";
+        await vm.FetchStoresCommand.ExecuteAsync(null);
+        Assert.Empty(vm.Stores);
+        Assert.Equal("서버에 연결할 수 없습니다. 잠시 후 다시 시도해 주세요.", vm.LoginStatus);
     }
 
     [AvaloniaFact]
@@ -120,28 +127,29 @@ public sealed class ServiceTests : IAsyncDisposable
         const string weekly = """{"scheduleId":8,"scheduleType":1,"title":"Open","scheduledTime":"09:00:00","daysOfWeekMask":5}""";
         WriteData($$"""{"1":[{{first}},{{weekly}}],"2":[{"scheduleId":9}]}""");
         await StartServerAsync();
-        var updates = new ConcurrentQueue<IReadOnlyList<BroadcastSchedule>>();
         var service = StartService("k1");
-        service.SchedulesUpdated += updates.Enqueue;
-        await service.RefreshSchedulesAsync();
+        var vm = ViewModel(service);
+        await vm.RefreshSchedulesCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
 
-        var loaded = updates.Last();
-        Assert.Equal(new[] { 7, 8 }, loaded.Select(s => s.ScheduleId));
-        var sale = loaded[0];
+        Assert.Equal("총 2건", vm.ScheduleCountText);
+        Assert.Equal(new[] { 7, 8 }, vm.Schedules.Select(s => s.Schedule.ScheduleId));
+        var sale = vm.Schedules[0].Schedule;
         Assert.Equal(("Sale", "Hi", 1.5m, 0.8m, 55), (sale.Title, sale.TtsContent, sale.Speed, sale.Pitch, sale.Volume));
         Assert.Equal((new DateTime(2030, 1, 2), new TimeSpan(13, 45, 0)), (sale.ScheduledDate, sale.ScheduledTime));
-        Assert.Equal((byte)5, loaded[1].DaysOfWeekMask);
+        Assert.Equal((byte)5, vm.Schedules[1].Schedule.DaysOfWeekMask);
+        Assert.Equal(vm.Schedules[0].Details, vm.SelectedScheduleDetails);
 
         WriteData($$"""{"1":[{{first}},{{weekly}},{"scheduleId":10}]}""");
         await Until(() => Count("Connected to") == 1, "connected");
         await Send("""{"type":"SCHEDULES_CHANGED"}""");
-        await Until(() => updates.Last().Count == 3, "SCHEDULES_CHANGED reloads the list");
+        await Until(() => vm.ScheduleCountText == "총 3건", "SCHEDULES_CHANGED reloads the list");
 
         await StopServerAsync();
-        var before = updates.Count;
-        await service.RefreshSchedulesAsync();
+        await vm.RefreshSchedulesCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
         Assert.Equal(1, Count("Schedule refresh failed"));
-        Assert.Equal(before, updates.Count);
+        Assert.Equal(3, vm.Schedules.Count);
     }
 
     [AvaloniaFact]
