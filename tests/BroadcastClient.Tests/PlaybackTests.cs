@@ -245,7 +245,7 @@ public sealed class PlaybackTests
         Assert.Equal((ExternalVlcArgsProfile?)expected, MonitorPlayer.NextProfile(code, TimeSpan.FromSeconds(seconds), (ExternalVlcArgsProfile)profile));
 
     [Fact]
-    public async Task RcCommand_IsSentAgainUntilTheAnswerHoldsTheExpectedLine()
+    public async Task RcCommand_IsSentAgainUntilTheAnswerHoldsTheExpectedLine_AndANewerOneEndsIt()
     {
         // VLC answers "returned 0" also to a volume it dropped because its input was not open yet.
         var path = Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!, "rc.sock");
@@ -265,6 +265,18 @@ public sealed class PlaybackTests
 
         Assert.True(await send);
         Assert.Equal(["volume 76", "volume 76"], commands);
+
+        // A newer volume to the same socket ends an older send still waiting for its confirmation.
+        var older = ExternalVlc.SendRcCommandAsync(path, "volume 102", "audio volume: 102");
+        using (var client = await listener.AcceptAsync(timeout.Token))
+        {
+            var buffer = new byte[64];
+            Assert.Equal("volume 102", Encoding.ASCII.GetString(buffer, 0, await client.ReceiveAsync(buffer)).Trim());
+            var newer = ExternalVlc.SendRcCommandAsync(path, "volume 51");
+            Assert.False(await older.WaitAsync(TimeSpan.FromMilliseconds(500)));
+            Assert.True(await newer);
+        }
+
         File.Delete(path);
     }
 }

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
+using Avalonia;
 using Avalonia.Headless.XUnit;
 using Avalonia.Platform;
 using Avalonia.Threading;
@@ -53,11 +54,11 @@ public sealed class ServiceTests : IAsyncDisposable
         _server = null;
     }
 
-    private BroadcastClientService StartService(string apiKey)
+    private BroadcastClientService StartService(string apiKey, VideoManager? videoManager = null)
     {
         var config = new ClientConfig { Host = _url, WebAppBaseUrl = _url, TtsUrl = _url + "/tts", ApiKey = apiKey, MacAddress = "02:00:00:00:00:01" };
         File.WriteAllText(ConfigFile, JsonSerializer.Serialize(config));
-        _service = new BroadcastClientService(_log, new VideoManager(() => Array.Empty<Screen>(), _log));
+        _service = new BroadcastClientService(_log, videoManager ?? new VideoManager(() => Array.Empty<Screen>(), _log));
         _service.StatusChanged += _statuses.Enqueue;
         _service.Start();
         return _service;
@@ -197,7 +198,9 @@ public sealed class ServiceTests : IAsyncDisposable
     {
         await StartServerAsync();
         var port = new Uri(_url).Port;
-        StartService("k1");
+        var screen = new Screen(1, new PixelRect(0, 0, 1920, 1080), new PixelRect(0, 0, 1920, 1080), true);
+        using var video = new VideoManager(() => [screen], _log);
+        StartService("k1", video);
         await Until(() => Count("Connected to") == 1, "connected");
 
         const string items = """[{"mediaId":3,"monitor":1,"mediaUrl":"http://127.0.0.1:1/a.mp4","volume":40}]""";
@@ -223,7 +226,19 @@ public sealed class ServiceTests : IAsyncDisposable
         Assert.DoesNotContain(_logs, line => line.Contains(" failed: "));
 
         await Send("""{"type":"STATUS_REQUEST"}""");
-        await Until(() => Http.GetStringAsync(_url + "/admin/status").Result.Contains("\"monitorCount\":0,\"players\":[]"), "STATUS recorded by the server");
+        await Until(() => Http.GetStringAsync(_url + "/admin/status").Result.Contains("\"monitorCount\":1,\"players\":[{\"monitor\":1,"), "STATUS recorded by the server");
+
+        // Out of stream mode the stream ends, and video coming back on doesn't replay it.
+        string MediaUrl() => video.GetPlaybackSnapshots().Single().MediaUrl ?? "none";
+        await Send($$"""{"type":"DEVICE_CONFIG","data":{{messages["DEVICE_CONFIG"]}}}""");
+        await Until(() => MediaUrl() == "rtsp://127.0.0.1:1/s", "stream mode plays the stream");
+        await Send("""{"type":"DEVICE_CONFIG","data":{"isEnabled":true,"playmode":0}}""");
+        await Until(() => Count("DEVICE_CONFIG handed") == 3, "playmode 0 handled");
+        Assert.Equal("none", MediaUrl());
+        await Send("""{"type":"DISPLAY_MODE","data":{"videoEnabled":false}}""");
+        await Send("""{"type":"DISPLAY_MODE","data":{"videoEnabled":true}}""");
+        await Until(() => Count("DISPLAY_MODE handed") == 3, "video off and on again");
+        Assert.Equal("none", MediaUrl());
 
         await StopServerAsync();
         await Until(() => _statuses.Contains("서버 연결 끊김, 5초 후 재연결"), "disconnect noticed");

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net.Sockets;
 using System.Text;
@@ -11,6 +12,8 @@ namespace BroadcastClient.Playback;
 internal static class ExternalVlc
 {
     private static readonly Lazy<ExternalVlcKind> LazyKind = new(Detect);
+    // The latest send to each rc socket, which CancelRcCommand ends.
+    private static readonly ConcurrentDictionary<string, CancellationTokenSource> LatestSends = new();
 
     /// <summary>
     /// Looked up once per process: cvlc first, then vlc, on PATH.
@@ -43,23 +46,28 @@ internal static class ExternalVlc
     /// --extraintf oldrc --rc-unix path --rc-fake-tty). VLC creates the socket a moment after it
     /// starts, and it drops a command that comes before its input is open while still answering
     /// "returned 0"; so when expect is given, the answer must hold it, else the command is sent
-    /// again. Tries for about two seconds; returns false when it never got through.
+    /// again. Tries for about two seconds; returns false when it never got through, or when a newer
+    /// command to the same socket or CancelRcCommand ended it first, so an older value never
+    /// lands after a newer one.
     /// </summary>
     public static async Task<bool> SendRcCommandAsync(string socketPath, string command, string? expect = null)
     {
-        for (var attempt = 0; attempt < 40; attempt++)
+        CancelRcCommand(socketPath);
+        var cancel = new CancellationTokenSource();
+        LatestSends[socketPath] = cancel;
+        for (var attempt = 0; attempt < 40 && !cancel.IsCancellationRequested; attempt++)
         {
             try
             {
                 using var socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
-                await socket.ConnectAsync(new UnixDomainSocketEndPoint(socketPath));
-                await socket.SendAsync(Encoding.ASCII.GetBytes(command + "\n"), SocketFlags.None);
-                if (expect is null || (await ReadAnswerAsync(socket)).Contains(expect, StringComparison.Ordinal))
+                await socket.ConnectAsync(new UnixDomainSocketEndPoint(socketPath), cancel.Token);
+                await socket.SendAsync(Encoding.ASCII.GetBytes(command + "\n"), SocketFlags.None, cancel.Token);
+                if (expect is null || (await ReadAnswerAsync(socket, cancel.Token)).Contains(expect, StringComparison.Ordinal))
                 {
                     return true;
                 }
             }
-            catch (SocketException)
+            catch (Exception ex) when (ex is SocketException or OperationCanceledException)
             {
             }
 
@@ -70,12 +78,24 @@ internal static class ExternalVlc
     }
 
     /// <summary>
-    /// Reads the answer to one command, which ends with "command: returned code"; waits a second
-    /// at most.
+    /// Ends the send still retrying on the socket, if any.
     /// </summary>
-    private static async Task<string> ReadAnswerAsync(Socket socket)
+    public static void CancelRcCommand(string socketPath)
     {
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+        if (LatestSends.TryGetValue(socketPath, out var send))
+        {
+            send.Cancel();
+        }
+    }
+
+    /// <summary>
+    /// Reads the answer to one command, which ends with "command: returned code"; waits a second
+    /// at most, and less when the send is cancelled.
+    /// </summary>
+    private static async Task<string> ReadAnswerAsync(Socket socket, CancellationToken cancel)
+    {
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancel);
+        timeout.CancelAfter(TimeSpan.FromSeconds(1));
         var answer = new StringBuilder();
         var buffer = new byte[1024];
         try

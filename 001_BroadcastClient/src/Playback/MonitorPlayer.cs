@@ -459,6 +459,7 @@ public sealed class MonitorPlayer : IDisposable
     {
         _generation++;
         _isPlaying = false;
+        ExternalVlc.CancelRcCommand(_rcSocket);
         if (_vlcProcess is { } process)
         {
             _vlcProcess = null;

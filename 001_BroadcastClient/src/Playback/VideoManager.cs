@@ -314,6 +314,22 @@ public sealed class VideoManager : IDisposable
         }
     }
 
+    public void StopStream()
+    {
+        // Leaving stream mode ends the stream and forgets it, as PrepareForUpdateAsync does, so no
+        // later mode change replays it; a stored playlist plays instead of the stream and goes on.
+        if (_streamUrl is null)
+        {
+            return;
+        }
+
+        _streamUrl = null;
+        if (_lastPlaylist.Count == 0)
+        {
+            StopVideo();
+        }
+    }
+
     public void UpdatePlaylist(IReadOnlyList<PlaylistItem> items, bool repeat = true)
     {
         _playlistRepeat = repeat;

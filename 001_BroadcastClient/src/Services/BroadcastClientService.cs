@@ -313,6 +313,10 @@ public sealed class BroadcastClientService : IDisposable
             _videoManager.UpdatePlaylist(Array.Empty<PlaylistItem>());
             _videoManager.PlayStream(config.StreamUrl ?? string.Empty);
         }
+        else
+        {
+            _videoManager.StopStream();
+        }
     }
 
     private void ApplyGuiHtml(JsonElement data)
