@@ -317,7 +317,7 @@ public sealed class VideoManager : IDisposable
     public void StopStream()
     {
         // Leaving stream mode ends the stream and forgets it, as PrepareForUpdateAsync does, so no
-        // later mode change replays it; a stored playlist plays instead of the stream and goes on.
+        // later mode change replays it. A stored playlist is what plays then, and it goes on.
         if (_streamUrl is null)
         {
             return;
