@@ -228,16 +228,21 @@ public sealed class ServiceTests : IAsyncDisposable
         await Send("""{"type":"STATUS_REQUEST"}""");
         await Until(() => Http.GetStringAsync(_url + "/admin/status").Result.Contains("\"monitorCount\":1,\"players\":[{\"monitor\":1,"), "STATUS recorded by the server");
 
-        // Out of stream mode the stream ends, and video coming back on doesn't replay it.
+        // A stream asked for while video is off plays when video comes back on. Out of stream mode
+        // the stream ends, and video coming back on doesn't replay it.
         string MediaUrl() => video.GetPlaybackSnapshots().Single().MediaUrl ?? "none";
+        await Send("""{"type":"DISPLAY_MODE","data":{"videoEnabled":false}}""");
         await Send($$"""{"type":"DEVICE_CONFIG","data":{{messages["DEVICE_CONFIG"]}}}""");
+        await Until(() => Count("DEVICE_CONFIG handed") == 2, "stream mode handled with video off");
+        Assert.NotEqual("rtsp://127.0.0.1:1/s", MediaUrl());
+        await Send("""{"type":"DISPLAY_MODE","data":{"videoEnabled":true}}""");
         await Until(() => MediaUrl() == "rtsp://127.0.0.1:1/s", "stream mode plays the stream");
         await Send("""{"type":"DEVICE_CONFIG","data":{"isEnabled":true,"playmode":0}}""");
         await Until(() => Count("DEVICE_CONFIG handed") == 3, "playmode 0 handled");
         Assert.Equal("none", MediaUrl());
         await Send("""{"type":"DISPLAY_MODE","data":{"videoEnabled":false}}""");
         await Send("""{"type":"DISPLAY_MODE","data":{"videoEnabled":true}}""");
-        await Until(() => Count("DISPLAY_MODE handed") == 3, "video off and on again");
+        await Until(() => Count("DISPLAY_MODE handed") == 5, "video off and on again");
         Assert.Equal("none", MediaUrl());
 
         await StopServerAsync();

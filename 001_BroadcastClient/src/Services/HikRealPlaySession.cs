@@ -312,7 +312,15 @@ internal sealed class HikRealPlaySession : IDisposable
             return;
         }
 
-        lock (_sync)
+        // The callback never waits for _sync: a Stop, Dispose or Start holding it waits in
+        // NET_DVR_StopRealPlay for this callback to return, so waiting here would deadlock. While
+        // _sync is held elsewhere this data is dropped; the next callback stamps the clock.
+        if (!Monitor.TryEnter(_sync))
+        {
+            return;
+        }
+
+        try
         {
             // Drops late callbacks from a handle that was already stopped or replaced, so an old
             // stream cannot refresh the clock of a new one.
@@ -323,6 +331,10 @@ internal sealed class HikRealPlaySession : IDisposable
 
             _hasDataSinceStart = true;
             Interlocked.Exchange(ref _lastDataUtcTicks, DateTime.UtcNow.Ticks);
+        }
+        finally
+        {
+            Monitor.Exit(_sync);
         }
     }
 
