@@ -1,17 +1,10 @@
-using System.Buffers;
 using System.Diagnostics;
 using System.Globalization;
-using System.IO.Compression;
 using System.Net.Http;
 using System.Net.Http.Json;
-using System.Net.WebSockets;
-using System.Security.Cryptography;
-using System.Text.Json;
-using Avalonia;
 using BroadcastClient.Models;
 using BroadcastClient.Services;
 using LibVLCSharp.Shared;
-using SysProcess = System.Diagnostics.Process;
 
 namespace BroadcastClient.Playback;
 
@@ -123,7 +116,7 @@ internal sealed class LiveMediaService : IDisposable
         var start = ExternalVlc.CreateStartInfo(kind, ["--play-and-exit", "--no-video", $"--gain={gain}", file]);
         start.RedirectStandardError = true;
 
-        using var process = SysProcess.Start(start)!;
+        using var process = Process.Start(start)!;
         var errors = process.StandardError.ReadToEndAsync(CancellationToken.None);
         try
         {
