@@ -251,8 +251,8 @@ internal static class Program
                     return false;
                 }
 
-                var statefileAge = GetFileAge(statePath);
-                if (statefileAge.HasValue && statefileAge.Value > TimeSpan.FromMinutes(10))
+                var stateFileAge = GetFileAge(statePath);
+                if (stateFileAge.HasValue && stateFileAge.Value > TimeSpan.FromMinutes(10))
                 {
                     pendingStale = true;
                     return false;

@@ -6,12 +6,12 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace BroadcastClient.ViewModels;
 
+/// <summary>
+/// View model for the main window: mirrors service, update and log events into bindable state
+/// and drives the sign-in, store-link and manual-update commands.
+/// </summary>
 public sealed partial class MainWindowViewModel : ViewModelBase, IDisposable
 {
-    /// <summary>
-    /// View model for the main window: mirrors service, update and log events into bindable state
-    /// and drives the sign-in, store-link and manual-update commands.
-    /// </summary>
     private readonly BroadcastClientService _service;
     private readonly LogDispatcher _log;
     private readonly ProvisioningApi _provisioning;

@@ -80,9 +80,9 @@ namespace BroadcastClient.ViewModels
             }
 
             // 127 has bits 0 to 6 all set, one bit per day.
-            const int evenyDay = 127;
+            const int everyDay = 127;
 
-            if (mask.Value == evenyDay)
+            if (mask.Value == everyDay)
             {
                 return "매일";
             }
