@@ -84,7 +84,6 @@ public sealed class VideoManager : IDisposable
         }
         else
         {
-            _libVlc = null;
             _log.Info("Linux detected; external VLC playback enabled.");
         }
         _cache = new MediaCache(log);
@@ -453,11 +452,9 @@ public sealed class VideoManager : IDisposable
                 continue;
             }
 
-            {
-                var player = EnsurePlayer(monitor);
-                ApplyLayout(monitor);
-                player.SetPlaylist(monitorItems, repeat, startIndex: 0);
-            }
+            var player = EnsurePlayer(monitor);
+            ApplyLayout(monitor);
+            player.SetPlaylist(monitorItems, repeat, startIndex: 0);
         }
     }
 
@@ -618,8 +615,7 @@ public sealed class VideoManager : IDisposable
             player.SetGuiReferenceSize(initWidth, initHeight);
         }
 
-        var guiHtml = GetGuiHtml(monitorIndex);
-        player.SetGuiHtml(guiHtml);
+        player.SetGuiHtml(GetGuiHtml(monitorIndex));
         _players[monitorIndex] = player;
         return player;
     }

@@ -166,9 +166,9 @@ internal sealed class HikRealPlaySession : IDisposable
             // moving to the next.
             var profiles = new[]
             {
-                (blocked: (uint)1, link: (uint)0),
-                (blocked: (uint)0, link: (uint)0),
-                (blocked: (uint)0, link: (uint)1)
+                (blocked: 1u, link: 0u),
+                (blocked: 0u, link: 0u),
+                (blocked: 0u, link: 1u)
             };
 
             foreach (var profile in profiles)
